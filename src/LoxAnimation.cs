@@ -64,11 +64,11 @@ namespace LoxLorax
             Matrix4x4 skinToOwner = owner.worldToLocalMatrix * skin.transform.localToWorldMatrix;
             if (vile)
             {
-                int hipIndex = Array.FindIndex(skin.bones, b => b && b.name == "Root");
-                if (hipIndex < 0 || hipIndex >= bindposes.Length) throw new InvalidOperationException("Vile root binding was not found.");
+                int rootIndex = Array.FindIndex(skin.bones, b => b && b.name == "Root");
+                if (rootIndex < 0 || rootIndex >= bindposes.Length) throw new InvalidOperationException("Vile root binding was not found.");
                 // For vile skeletons, rest poses are measured relative to the bound root so the
                 // native pose can be replayed through inverseRestMatrices.
-                skinToOwner = owner.worldToLocalMatrix * skin.bones[hipIndex].localToWorldMatrix * bindposes[hipIndex];
+                skinToOwner = owner.worldToLocalMatrix * skin.bones[rootIndex].localToWorldMatrix * bindposes[rootIndex];
                 string[] names = { "Front_Toe.L", "Front_Toe.R", "Back_Toe.L", "Back_Toe.R" };
                 nativeToes = names.Select(name => skin.bones.FirstOrDefault(b => b && b.name == name)).ToArray();
                 // Paw vertices must give one non-empty set per leg in front-left, front-right,

@@ -288,7 +288,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (!Instance || Instance.Enabled == null || !Instance.Enabled.Value || !ZNetScene.instance) return false;
         foreach (string prefabName in new[] { "Lox", "Unbjorn" })
         {
-            bool isVile = prefabName == "Unbjorn"; if (isVile && (!Instance || !Instance.ReplaceVile.Value)) continue;
+            bool isVile = prefabName == "Unbjorn"; if (isVile && !Instance.ReplaceVile.Value) continue;
             GameObject prefab = ZNetScene.instance.GetPrefab(prefabName);
             Character source = prefab ? prefab.GetComponent<Character>() : null;
             if (!source || source.m_deathEffects == null || source.m_deathEffects.m_effectPrefabs == null) continue;
@@ -327,8 +327,7 @@ public sealed class LoraxVisual : MonoBehaviour
     internal void Initialize(Character owner, Plugin settings, bool vile)
     {
         character = owner; isVile = vile; plugin = settings;
-        var field = AccessTools.Field(typeof(Character), "m_visual");
-        GameObject originalVisual = field.GetValue(owner) as GameObject;
+        GameObject originalVisual = AccessTools.Field(typeof(Character), "m_visual").GetValue(owner) as GameObject;
         if (!originalVisual) throw new InvalidOperationException("Lox visual root was not found.");
         // Saddle renderers are left visible so a tamed lox still shows its saddle.
         Renderer[] renderers = originalVisual.GetComponentsInChildren<Renderer>(true).Where(r => (r is SkinnedMeshRenderer || r is MeshRenderer) && !IsSaddle(r.transform, originalVisual.transform)).ToArray();
