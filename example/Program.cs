@@ -31,7 +31,7 @@ GameObject game = new("_GameMain"); game.AddComponent<ZNetScene>(); game.AddComp
 GameObject lox = ZNetScene.instance.Spawn("Lox", Vector3.zero, Quaternion.identity);
 Run(step);
 
-Console.WriteLine("Job 1: the loader adds the plug-in to its manager object.");
+Console.WriteLine("The loader adds the plug-in to its manager object.");
 Assembly mod = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "LoxLorax.dll"));
 Type pluginType = mod.GetTypes().First(t => t.GetCustomAttribute<BepInPlugin>() != null);
 GameObject manager = new("BepInEx_Manager");
@@ -40,7 +40,7 @@ Settings(plugin.Config.ConfigFilePath);
 Console.WriteLine($"  methods patched: {Patched()}");
 Look("lox already in the world", lox);
 
-Console.WriteLine("Jobs 2 and 3: a lox and an Unbjorn spawn; the game poses their skeletons.");
+Console.WriteLine("A lox and an Unbjorn spawn; the game poses their skeletons.");
 GameObject lox2 = ZNetScene.instance.Spawn("Lox", new(8, 0, 0), Quaternion.identity), vile = ZNetScene.instance.Spawn("Unbjorn", new(-8, 0, 0), Quaternion.identity);
 Run(step);
 Look("new lox", lox2); Look("Unbjorn", vile);
@@ -64,20 +64,20 @@ Run(.4f);
 Console.WriteLine($"  lox plays Attack: Lorax head {before} -> {Bone(lox2, "Head")} at the bite, neck {Bone(lox2, "Neck")}");
 Run(1);
 
-Console.WriteLine("Job 4: the player edits the settings file while playing.");
+Console.WriteLine("The player edits the settings file while playing.");
 File.WriteAllLines(plugin.Config.ConfigFilePath, File.ReadAllLines(plugin.Config.ConfigFilePath).Select(l => l switch
     { "Height = 4.2" => "Height = 20", "Yaw = 0" => "Yaw = 90", "VerticalOffset = 0" => "VerticalOffset = 0.5", "Motion = True" => "Motion = False", _ => l }));
 plugin.Config.Reload(); Run(step);
 Look("lox", lox2); Look("Unbjorn", vile);
 Console.WriteLine($"  with Motion off the moved foot's bone is back at rest: {Bone(lox2, "Frontfoot.l")}");
 
-Console.WriteLine("Job 5: the player presses F8, then F8 again.");
+Console.WriteLine("The player presses F8, then F8 again.");
 Input.Press(KeyCode.F8); Run(step);
 Look("lox", lox2); Look("Unbjorn", vile); Settings(plugin.Config.ConfigFilePath);
 Input.Press(KeyCode.F8); Run(step);
 Look("lox", lox2); Look("Unbjorn", vile);
 
-Console.WriteLine("Jobs 6 and 7: the lox dies here; an Unbjorn corpse and a boar corpse arrive from elsewhere.");
+Console.WriteLine("The lox dies here; an Unbjorn corpse and a boar corpse arrive from elsewhere.");
 lox2.GetComponent<Character>().OnDeath();
 GameObject remote = ZNetScene.instance.Spawn("Unbjorn_ragdoll", new(-16, 0, 0), Quaternion.identity);
 new GameObject("Boar_ragdoll(Clone)").AddComponent<Ragdoll>().gameObject.AddComponent<MeshRenderer>();
@@ -94,7 +94,7 @@ foreach (float moment in new[] { .5f, 2, 5, 8.5f, 11.5f, 13 })
     Console.WriteLine($"  {age,4:F1} s: lox body {Lowest(bodies[0])}, head {Lowest(heads[0])} (scale {(heads[0] ? heads[0].transform.localScale.y : 0):F2}); Unbjorn body {Lowest(bodies[1])}, head {Lowest(heads[1])}");
 }
 
-Console.WriteLine("Job 8: one more lox corpse arrives, then the game quits and the manager object is destroyed.");
+Console.WriteLine("One more lox corpse arrives, then the game quits and the manager object is destroyed.");
 ZNetScene.instance.Spawn("Lox_ragdoll", new(20, 0, 0), Quaternion.identity); Run(1);
 Console.WriteLine($"  death effects running: {Named("Lorax head-off sky launch").Length}");
 UnityEngine.Object.Destroy(manager); Run(step);

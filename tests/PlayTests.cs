@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LoxLorax.Tests;
 
-public class JobTests : World
+public class PlayTests : World
 {
     [Fact]
     public void LoadingBindsEverySettingPatchesAndReplacesLoxAlreadyInTheWorld()
